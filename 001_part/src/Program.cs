@@ -211,7 +211,7 @@ public static class ZenmenexUpdate {
     /// <summary>
     /// Both the manifest and the installer URLs are built from this origin.
     /// </summary>
-    const string Origin = "https://updates.example";
+    const string Origin = "https://zenmenex-updates.example";
     const int MaxManifestBytes = 4096;
     const int MaxInstallerBytes = 20 * 1024 * 1024;
     static byte[] Fetch(string url, int limit) {
