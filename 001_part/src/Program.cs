@@ -91,8 +91,8 @@ public static class Program {
             if (!fresh && !render) { MessageBox.Show("Zenmenex уже работает. Откройте его через значок в трее.", "Zenmenex"); return 0; }
             { var app = new Application(); app.ShutdownMode = ShutdownMode.OnMainWindowClose; var window = new ZenmenexWindow(render || InteractivePreview); app.MainWindow = window;
                 // Renders return before app.Run, so no message loop starts; the size defaults to
-                // 1220 by 830 unless two more arguments follow the page name.
-                if (render) { if (args[0] == "--render-relief") { window.ExportReliefPreview(args[1]); return 0; } int w=1220,h=830; if(args.Length>4){int.TryParse(args[3],out w); int.TryParse(args[4],out h);} window.Capture(args[1],args.Length>2?args[2]:"Обзор дня",w,h); return 0; }
+                // 1220 by 830; an integer in either of two arguments after the page name replaces it.
+                if (render) { if (args[0] == "--render-relief") { window.ExportReliefPreview(args[1]); return 0; } int w=1220,h=830; if(args.Length>4){if(int.TryParse(args[3],out var pw)) w=pw; if(int.TryParse(args[4],out var ph)) h=ph;} window.Capture(args[1],args.Length>2?args[2]:"Обзор дня",w,h); return 0; }
                 // The timer is stopped inside its own handler, so the QA exit runs once after ten
                 // minutes.
                 if (args.Contains("--qa-background")) { var timer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(10) }; timer.Tick += (s,e)=>{ timer.Stop(); window.QaExit(); }; timer.Start(); }

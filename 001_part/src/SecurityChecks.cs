@@ -127,13 +127,13 @@ public static class SecurityChecks
         }
 
         var data = new ZenmenexData();
-        var day = DateTime.Today.ToString("yyyy-MM-dd");
+        var day = Activity.DayKey(DateTime.Today);
         data.Entries.Add(new UsageEntry { Day = day, Process = "Code", Seconds = 30, Hours = new[] { 30.0 } });
         data.Entries.Add(new UsageEntry { Day = day, Process = "code", Seconds = 20, Hours = new[] { 20.0, double.PositiveInfinity } });
         data.Entries.Add(new UsageEntry { Day = day, Process = "bad", Seconds = double.MaxValue });
         data.Entries.Add(new UsageEntry { Day = day, Process = "hidden\u202Ename", Seconds = 10 });
-        data.Entries.Add(new UsageEntry { Day = DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"), Process = "future", Seconds = 10 });
-        data.Entries.Add(new UsageEntry { Day = DateTime.Today.AddDays(-90).ToString("yyyy-MM-dd"), Process = "expired", Seconds = 10 });
+        data.Entries.Add(new UsageEntry { Day = Activity.DayKey(DateTime.Today.AddDays(1)), Process = "future", Seconds = 10 });
+        data.Entries.Add(new UsageEntry { Day = Activity.DayKey(DateTime.Today.AddDays(-90)), Process = "expired", Seconds = 10 });
         data = HistoryStore.Normalize(data, DateTime.Today);
         // "Code" and "code" merge to 30 + 20 = 50 seconds; the infinite hour is dropped and the
         // hours are padded to 24 slots summing to 50. The huge, hidden, future and 90-day-old
