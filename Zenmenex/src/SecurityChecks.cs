@@ -118,7 +118,7 @@ public static class SecurityChecks
         Check(Rejects("<ZenmenexData><Entries>"), "truncated XML rejected");
         // 16 MiB plus one byte of zeros must fail with InvalidDataException from the size limit,
         // not with an XML parsing error.
-        using (var big = new MemoryStream(new byte[16 * 1024 * 1024 + 1]))
+        using (var big = new MemoryStream(new byte[HistoryStore.MaxBytes + 1]))
         {
             var threw = false;
             try { HistoryStore.Read(big); }
