@@ -189,7 +189,7 @@ internal static class ZenmenexSetup {
             Controls.Add(separator);
             action = new Button { Text = remove ? "Удалить Zenmenex" : "Установить Zenmenex", Left = 334, Top = 340, Width = 188, Height = 43, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(242,242,246), ForeColor = Color.FromArgb(15,16,18), Font = new Font("Segoe UI Semibold", 10F), Cursor = Cursors.Hand };
             action.FlatAppearance.BorderSize = 0;
-            action.Click += new EventHandler(OnAction);
+            action.Click += OnAction;
             Controls.Add(action);
             Button cancel = new Button { Text = "Отмена", Left = 32, Top = 340, Width = 110, Height = 43, FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(36,38,44), ForeColor = Color.White, Cursor = Cursors.Hand };
             cancel.FlatAppearance.BorderSize = 0;
