@@ -164,7 +164,7 @@ public static class HistoryStore {
     /// Rejects blank names, names longer than 260 characters, control and format characters, and
     /// the characters Windows forbids in file names.
     /// </summary>
-    public static bool SafeProcessName(string name) { return !string.IsNullOrWhiteSpace(name) && name.Length <= 260 && !name.Any(c => char.IsControl(c) || char.GetUnicodeCategory(c) == System.Globalization.UnicodeCategory.Format || "\\/:*?\"<>|".IndexOf(c) >= 0); }
+    public static bool SafeProcessName(string name) { return !string.IsNullOrWhiteSpace(name) && name.Length <= 260 && !name.Any(c => char.IsControl(c) || char.GetUnicodeCategory(c) == UnicodeCategory.Format || "\\/:*?\"<>|".IndexOf(c) >= 0); }
     public static void Write(string path, ZenmenexData data, bool blocked) {
         if (blocked) throw new InvalidOperationException("The original unreadable history must be preserved.");
         Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -236,12 +236,12 @@ public static class ZenmenexUpdate {
         }
     }
     public sealed class Release { public Version Version; public string Hash, Url; }
-    public static ZenmenexUpdate.Release Check() {
+    public static Release Check() {
         // The UTF-8 decoder throws on invalid bytes instead of substituting characters.
         var body = new UTF8Encoding(false, true).GetString(Fetch(Origin + "/downloads/release.txt", MaxManifestBytes));
         return Parse(body);
     }
-    public static ZenmenexUpdate.Release Parse(string body) {
+    public static Release Parse(string body) {
         if (body == null || body.Length > MaxManifestBytes) throw new InvalidDataException("Описание обновления повреждено.");
         // Carriage returns and empty lines are dropped, so the body must hold exactly two
         // non-empty lines.
@@ -253,9 +253,9 @@ public static class ZenmenexUpdate {
         // The URL is built from the validated version, not read from the manifest, so
         // version=1.2.3 gives Zenmenex-Setup-1.2.3.exe under the downloads path; the hash is
         // lowercased to match Download's comparison.
-        return new ZenmenexUpdate.Release { Version = version, Hash = hash.ToLowerInvariant(), Url = Origin + "/downloads/Zenmenex-Setup-" + text + ".exe" };
+        return new Release { Version = version, Hash = hash.ToLowerInvariant(), Url = Origin + "/downloads/Zenmenex-Setup-" + text + ".exe" };
     }
-    public static string Download(ZenmenexUpdate.Release release) {
+    public static string Download(Release release) {
         // Only installer URLs under the fixed origin's download path are accepted.
         if (release == null || release.Url == null || !release.Url.StartsWith(Origin + "/downloads/Zenmenex-Setup-", StringComparison.Ordinal)) throw new InvalidDataException("Недопустимый адрес обновления.");
         var bytes = Fetch(release.Url, MaxInstallerBytes); string hash;
